@@ -127,7 +127,7 @@ namespace NorneLor {
             var migration = Path.Combine(profile, "account-migration", "binding.dpapi"); var syncBinding = Path.Combine(profile, "account-sync", "binding.dpapi");
             var binding = File.Exists(migration) ? migration : syncBinding;
             if (File.Exists(binding)) { var decoded = json.Deserialize<Dictionary<string, object>>(AccountLocal.Read(binding, (binding == migration) ? "NorneLor.AccountMigration.v1" : "NorneLor.AccountSync.v1")); if (Program.Str(decoded, "user_id") != user) throw new InvalidOperationException("此电脑资料属于另一个账号，请使用原手机号登录。"); } else {
-                if (((Dictionary<string, object>)pi.Snapshot()["chats"]).Count != 0 || KnowledgeStore.Rows(knowledge.Snapshot()["categories"]).Any()) throw new InvalidOperationException("本机已有资料，需要先完成原账号迁入，不能直接绑定覆盖。");
+                if (((Dictionary<string, object>)((Dictionary<string, object>)pi.Snapshot())["chats"]).Count != 0 || KnowledgeStore.Rows(knowledge.Snapshot()["categories"]).Any()) throw new InvalidOperationException("本机已有资料，需要先完成原账号迁入，不能直接绑定覆盖。");
                 AccountLocal.Write(syncBinding, json.Serialize(new { user_id = user }), "NorneLor.AccountSync.v1");
             }
         }

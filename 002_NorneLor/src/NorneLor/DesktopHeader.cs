@@ -203,5 +203,10 @@ namespace NorneLor
         private readonly BrandButton knowledgeButton;
         private readonly BrandIdentity brand = new BrandIdentity();
         private readonly ContextMenuStrip menu = new ContextMenuStrip();
+        // Mono's Windows Forms has no Control.DeviceDpi; it is read in its own method so that the
+        // missing member falls back to 96 there.
+        private new int DeviceDpi { get { try { return BaseDpi(); } catch (MissingMemberException) { return 96; } } }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private int BaseDpi() { return base.DeviceDpi; }
     }
 }

@@ -9,6 +9,7 @@ namespace NorneLor
         Checking,
         Ready,
         Retryable,
-        LoginRequired
+        LoginRequired,
+        Failed
     }
 }
