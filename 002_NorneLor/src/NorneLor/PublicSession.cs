@@ -26,7 +26,7 @@ namespace NorneLor
 {
     internal sealed class PublicSession : IDisposable
     {
-        public const string ApiRoot = "https://chat-translate.example/account-api";
+        public static readonly string ApiRoot = Environment.GetEnvironmentVariable("RALVELOR_ACCOUNT_API") ?? "https://chat-translate.example/account-api";
         public const string Version = "0.1.15";
         public const string Consent = "public-v1-20261118";
         /// <summary>

@@ -24,6 +24,10 @@ using System.Web.Script.Serialization;
 
 namespace RalveLorUpdates {
     internal static class UpdateSettings {
+        /// <summary>
+        /// RALVELOR_UPDATES_URL, when set, replaces the feed origin so a local feed can serve it.
+        /// </summary>
+        public static string Url(string url) { var local = Environment.GetEnvironmentVariable("RALVELOR_UPDATES_URL"); return string.IsNullOrEmpty(local) ? url : local.TrimEnd('/') + url.Substring("https://updates.example".Length); }
         public static string Cache { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalveLorUpdates", "public-account", "stable"); } }
         /// <summary>
         /// When the embedded resource is missing, the hard-coded version and build are returned.
@@ -104,7 +108,7 @@ namespace RalveLorUpdates {
             if (File.Exists(sequenceFile) && !(long.TryParse(File.ReadAllText(sequenceFile), out current) && current>=0)) throw new UpdateProblem("本机更新记录无法核对，原版本保持。");
             using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct)) {
                 timeout.CancelAfter(20000);
-                using (var response = await http.GetAsync("https://updates.example/updates/v1/catalog.json", HttpCompletionOption.ResponseHeadersRead, timeout.Token)) {
+                using (var response = await http.GetAsync(UpdateSettings.Url("https://updates.example/updates/v1/catalog.json"), HttpCompletionOption.ResponseHeadersRead, timeout.Token)) {
                     RequireOk(response);
                     using (var source = await response.Content.ReadAsStreamAsync())
                     using (var memory = new MemoryStream()) {
@@ -156,7 +160,7 @@ namespace RalveLorUpdates {
             try {
                 using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct)) {
                     timeout.CancelAfter(TimeSpan.FromMinutes(10));
-                    using (var response = await http.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead, timeout.Token)) {
+                    using (var response = await http.GetAsync(UpdateSettings.Url(release.Url), HttpCompletionOption.ResponseHeadersRead, timeout.Token)) {
                         RequireOk(response);
                         // A missing Content-Length header is allowed, because Copy still enforces
                         // the exact size.
