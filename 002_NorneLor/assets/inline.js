@@ -1,0 +1,2 @@
+// Inline translation: tells the host the page is ready and keeps its state and replies on window.BLY_INLINE.
+(function () { var s = window.BLY_INLINE = { state: null, replies: [] }; window.chrome.webview.addEventListener("message", function (e) { if (e.data && e.data.type === "state") s.state = e.data; else s.replies.push(e.data); }); window.addEventListener("DOMContentLoaded", function () { window.chrome.webview.postMessage({ type: "ready" }); }); })();

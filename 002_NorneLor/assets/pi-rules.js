@@ -1,0 +1,2 @@
+// PI capture rules: the field names read from a chat.
+window.BLY_PI_RULES = ["name", "phone", "address", "country"];
