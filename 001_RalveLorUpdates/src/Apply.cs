@@ -17,7 +17,8 @@ namespace RalveLorUpdates {
   static class Apply {
     /// <summary>
     /// A missing pid counts as already exited. Comparing UTC start ticks catches a pid reused by
-    /// another process. Timeout is in milliseconds.
+    /// another process; under a second apart counts as equal, as Mono derives StartTime from the boot
+    /// time anew in each process. Timeout is in milliseconds.
     /// </summary>
     internal static void WaitForNormalExit(int pid, long start, int timeout) {
       Process old = null;
@@ -25,7 +26,7 @@ namespace RalveLorUpdates {
       if (old != null) {
         using (old) {
           DateTime t = old.StartTime;
-          if (t.ToUniversalTime().Ticks != start) throw new UpdateProblem("原程序进程已变化，请重新检查更新。");
+          if (Math.Abs(t.ToUniversalTime().Ticks - start) >= TimeSpan.TicksPerSecond) throw new UpdateProblem("原程序进程已变化，请重新检查更新。");
           if (!old.WaitForExit(timeout)) throw new UpdateProblem("当前程序尚未退出，本次安装已取消。请保存内容后重新更新。");
         }
       }
