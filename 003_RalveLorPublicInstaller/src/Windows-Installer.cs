@@ -43,11 +43,12 @@ namespace RalveLorPublicInstaller {
    Directory.Move(staging,target);return Path.Combine(target,Executable);
   }
   /// <summary>
-  /// Uses the WScript.Shell COM object through late binding to write a desktop .lnk. The ",0"
+  /// Uses the WScript.Shell COM object (or the stand-in type of that name built in elsewhere than
+  /// Windows) through late binding to write a desktop .lnk. The ",0"
   /// suffix selects the executable's first icon. Both COM objects are released even if a step
   /// fails.
   /// </summary>
-  internal static void Shortcut(string executable){var shellType=Type.GetTypeFromProgID("WScript.Shell");object shell=Activator.CreateInstance(shellType),link=null;try{link=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"边聊边译-手机号账号版.lnk")});var linkType=link.GetType();linkType.InvokeMember("TargetPath",BindingFlags.SetProperty,null,link,new object[]{executable});linkType.InvokeMember("WorkingDirectory",BindingFlags.SetProperty,null,link,new object[]{Path.GetDirectoryName(executable)});linkType.InvokeMember("IconLocation",BindingFlags.SetProperty,null,link,new object[]{executable+",0"});linkType.InvokeMember("Save",BindingFlags.InvokeMethod,null,link,null);}finally{if(link!=null)Marshal.FinalReleaseComObject(link);Marshal.FinalReleaseComObject(shell);}}
+  internal static void Shortcut(string executable){var shellType=Type.GetType("WScript.Shell")??Type.GetTypeFromProgID("WScript.Shell");object shell=Activator.CreateInstance(shellType),link=null;try{link=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"边聊边译-手机号账号版.lnk")});var linkType=link.GetType();linkType.InvokeMember("TargetPath",BindingFlags.SetProperty,null,link,new object[]{executable});linkType.InvokeMember("WorkingDirectory",BindingFlags.SetProperty,null,link,new object[]{Path.GetDirectoryName(executable)});linkType.InvokeMember("IconLocation",BindingFlags.SetProperty,null,link,new object[]{executable+",0"});linkType.InvokeMember("Save",BindingFlags.InvokeMethod,null,link,null);}finally{if(link!=null&&Marshal.IsComObject(link))Marshal.FinalReleaseComObject(link);if(Marshal.IsComObject(shell))Marshal.FinalReleaseComObject(shell);}}
   /// <summary>
   /// Loads WebView2 Core from the install folder and asks for the available browser version with a
   /// null path. A non-empty version means the runtime is present, and any failure, such as a
