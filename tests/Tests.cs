@@ -183,4 +183,42 @@ namespace Tests
             StringAssert.Contains("window.BLY_PUBLIC_PI_GATE.bind(", page);
         }
     }
+
+    [TestFixture]
+    public sealed class Profiles
+    {
+        static Dictionary<string, object> Knowledge(string second)
+        {
+            return Program.Json.Deserialize<Dictionary<string, object>>("{\"schema\":1,\"revision\":0,\"assignments\":{\"chat-1\":\"c1\"},\"categories\":[{\"id\":\"c1\",\"name\":\"床垫\",\"material_revision\":1,\"materials\":[{\"id\":\"m1\",\"name\":\"价目\",\"text\":\"运费按体积核算。\"}],\"questions\":[{\"id\":\"q1\",\"question\":\"运费多少？\",\"answer\":\"按体积核算。\",\"why\":\"\",\"status\":\"confirmed\",\"source_revision\":1},{\"id\":\"" + second + "\",\"question\":\"有现货吗？\",\"answer\":\"\",\"why\":\"\",\"status\":\"empty\"}]}]}");
+        }
+
+        [Test] public void KnowledgeIsSavedAndRefusesDuplicateQuestions()
+        {
+            var folder = Servers.Temp();
+            new KnowledgeStore(folder).Save(Knowledge("q2"), 0);
+            var reopened = new KnowledgeStore(folder);
+            Assert.AreEqual(1, reopened.Revision);
+            Assert.AreEqual(2, KnowledgeStore.Rows(reopened.Category("c1")["questions"]).Count());
+            Assert.AreEqual("问题编号重复。", Assert.Throws<InvalidOperationException>(() => reopened.Save(Knowledge("q1"), 1)).Message);
+            Assert.AreEqual("知识库已有更新，请重新打开后合并；你的编辑仍留在页面。", Assert.Throws<InvalidOperationException>(() => reopened.Save(Knowledge("q2"), 0)).Message);
+        }
+
+        [Test] public void ImportsABoundProfileAndRefusesAnotherAccounts()
+        {
+            var source = Servers.Temp();
+            new KnowledgeStore(source).Save(Knowledge("q2"), 0);
+            Directory.CreateDirectory(Path.Combine(source, "account-sync"));
+            AccountLocal.Write(Path.Combine(source, "account-sync", "binding.dpapi"), "{\"user_id\":\"u1\"}", "NorneLor.AccountSync.v1");
+            AccountLocal.Write(Path.Combine(source, "account-sync", "u1-sync.dpapi"), "{\"v\":1,\"pending\":null,\"apply\":null,\"base\":{\"pi\":{\"schema\":1,\"chats\":{}},\"knowledge\":{\"schema\":1,\"assignments\":{},\"categories\":[]}}}", "NorneLor.AccountSync.v1");
+            var target = Path.Combine(Servers.Temp(), "profile");
+            Directory.CreateDirectory(target);
+            PublicProfileImport.Import(source, target, "u1", () => { }, "Local\\TestsImport");
+            Assert.AreEqual(1, new KnowledgeStore(target).Revision);
+            var other = Path.Combine(Servers.Temp(), "profile");
+            Directory.CreateDirectory(other);
+            var refused = Assert.Throws<InvalidOperationException>(() => PublicProfileImport.Import(source, other, "u2", () => { }, "Local\\TestsImport"));
+            Assert.AreEqual("账号同步目录含未完成或不属于当前账号的资料，已停止导入。", refused.Message);
+            Assert.IsFalse(File.Exists(Path.Combine(other, "category-knowledge.dpapi")));
+        }
+    }
 }

@@ -60,9 +60,10 @@ namespace NorneLor
         private static Dictionary<string, object> Read(string file, string purpose) { return Json.Deserialize<Dictionary<string, object>>(AccountLocal.Read(file, purpose)); }
         private static string Full(string path)
         {
-            // Only drive-letter absolute paths pass, so UNC and relative paths are rejected;
-            // trimming the trailing separator makes "C:\p\" and "C:\p" compare equal in Import.
-            if (!Regex.IsMatch(path ?? "", @"^[A-Za-z]:[\\/]")) throw new InvalidOperationException("导入必须明确指定本机绝对资料路径。");
+            // Only drive-letter absolute paths (rooted paths where "/" is the separator, as under
+            // Mono) pass, so UNC and relative paths are rejected; trimming the trailing separator
+            // makes "C:\p\" and "C:\p" compare equal in Import.
+            if (!Regex.IsMatch(path ?? "", Path.DirectorySeparatorChar == '/' ? "^/" : @"^[A-Za-z]:[\\/]")) throw new InvalidOperationException("导入必须明确指定本机绝对资料路径。");
             return Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
         }
         /// <summary>
