@@ -27,9 +27,9 @@ namespace RalveLorUpdates {
         using (old) {
           DateTime t = old.StartTime;
           if (Math.Abs(t.ToUniversalTime().Ticks - start) >= TimeSpan.TicksPerSecond) throw new UpdateProblem("原程序进程已变化，请重新检查更新。");
-          // Mono's WaitForExit returns at once for a process that is not its child, so the pid is
-          // then polled until it is gone.
-          if (!old.WaitForExit(timeout) && !SpinWait.SpinUntil(() => { try { using (Process.GetProcessById(pid)) Thread.Sleep(200); return false; } catch (ArgumentException) { return true; } catch (InvalidOperationException) { return true; } }, timeout)) throw new UpdateProblem("当前程序尚未退出，本次安装已取消。请保存内容后重新更新。");
+          // Mono's WaitForExit returns at once for a process that is not its child, so the process
+          // list is then polled until the pid is gone.
+          if (!old.WaitForExit(timeout) && !SpinWait.SpinUntil(() => { Thread.Sleep(200); return Array.TrueForAll(Process.GetProcesses(), p => p.Id != pid); }, timeout)) throw new UpdateProblem("当前程序尚未退出，本次安装已取消。请保存内容后重新更新。");
         }
       }
     }
