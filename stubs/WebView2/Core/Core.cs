@@ -87,7 +87,6 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public string Source { get; private set; } = "about:blank";
         /// <summary>The page text last loaded (stand-in only; the real engine renders it).</summary>
-        public string DocumentText { get; private set; } = "";
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
@@ -109,7 +108,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, starting);
             string text = starting.Cancel ? null : Fetch(uri);
             Log("navigate " + uri + (starting.Cancel ? " cancelled" : text == null ? " failed" : " ok " + text.Length + " chars"));
-            if (text != null) { Source = uri; DocumentText = text; SourceChanged?.Invoke(this, EventArgs.Empty); }
+            if (text != null) { Source = uri; SourceChanged?.Invoke(this, EventArgs.Empty); }
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = text != null });
         }
 
