@@ -28,8 +28,9 @@ namespace RalveLorUpdates {
           DateTime t = old.StartTime;
           if (Math.Abs(t.ToUniversalTime().Ticks - start) >= TimeSpan.TicksPerSecond) throw new UpdateProblem("原程序进程已变化，请重新检查更新。");
           // Mono's WaitForExit returns at once for a process that is not its child, so the process
-          // list is then polled until the pid is gone.
-          if (!old.WaitForExit(timeout) && !SpinWait.SpinUntil(() => { Thread.Sleep(200); return Array.TrueForAll(Process.GetProcesses(), p => p.Id != pid); }, timeout)) throw new UpdateProblem("当前程序尚未退出，本次安装已取消。请保存内容后重新更新。");
+          // list is then polled until the pid is gone, for what is left of the same timeout.
+          var clock = Stopwatch.StartNew();
+          if (!old.WaitForExit(timeout) && !SpinWait.SpinUntil(() => { Thread.Sleep(200); return Array.TrueForAll(Process.GetProcesses(), p => p.Id != pid); }, Math.Max(0, timeout - (int)clock.ElapsedMilliseconds))) throw new UpdateProblem("当前程序尚未退出，本次安装已取消。请保存内容后重新更新。");
         }
       }
     }
