@@ -34,9 +34,10 @@ sealed class KnowledgeWindow : Form {
  public KnowledgeWindow(string folder,string privateFolder,KnowledgeStore source,TranslationClient client,Action updated,Func<string,string,Task<string>> fill=null){
   input=fill;assets=folder;profile=privateFolder;store=source;translator=client;changed=updated;Text="边聊边译 | 常用语与百问百答";Size=new Size(520,800);MinimumSize=new Size(250,480);
   dock=new KnowledgeDock(this,(m,t)=>Post(new{type="knowledge-window-state",mode=m,text=t}));StartPosition=FormStartPosition.CenterParent;Icon=DesktopBrand.AppIcon;web.Dock=DockStyle.Fill;Controls.Add(web);
-  // The owner is passed to the dock and then cleared. Init runs again on a later show only if it
-  // failed before setting ready.
-  Shown+=async(s,e)=>{if(Owner!=null){dock.SetDefaultOwner(Owner);Owner=null;}if(ready)return;await Init();};
+  // The owner is passed to the dock and then cleared. Under Mono it stays: Mono's Windows Forms
+  // moves a shown form whose owner is cleared under its hidden parking window, where it is never
+  // seen. Init runs again on a later show only if it failed before setting ready.
+  Shown+=async(s,e)=>{if(Owner!=null){dock.SetDefaultOwner(Owner);if(Type.GetType("Mono.Runtime")==null)Owner=null;}if(ready)return;await Init();};
   // A user close only hides the window. Shutdown sets closing so that its Close goes through, and
   // other close reasons also proceed.
   FormClosing+=(s,e)=>{if(!closing&&e.CloseReason==CloseReason.UserClosing){e.Cancel=true;dock.Suspend();Hide();}};

@@ -1,9 +1,13 @@
 // STAND-IN for Microsoft.Web.WebView2.Core: the real WebView2 (a Chromium browser engine) does not
 // run under Mono. This keeps the members the app calls and no browser. Navigation runs the
 // NavigationStarting / WebResourceRequested / NavigationCompleted events and reads the page from the
-// host-name -> folder mappings; no script runs. Web messages are delivered from the file named by
-// WEBVIEW2_STUB_MESSAGES (one line per message: "<host> <json>"); every PostWebMessageAsJson,
-// ExecuteScriptAsync and navigation is written to WEBVIEW2_STUB_LOG (or standard output).
+// host-name -> folder mappings; no script runs. As the real control, it keeps the address it
+// navigated to as Source even when the page can't load. Web messages are delivered from the file
+// named by WEBVIEW2_STUB_MESSAGES (one line per message: "<host> <json>"); a line
+// "<host> answer <json>" gives what the page's script answers to the next ExecuteScriptAsync (or
+// DevTools Runtime.evaluate) on that host, "null" (undefined) when none is given. Every
+// PostWebMessageAsJson, ExecuteScriptAsync and navigation is written to WEBVIEW2_STUB_LOG (or
+// standard output).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -69,6 +73,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         readonly Dictionary<string, string> folders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly List<string> filters = new List<string>();
+        readonly Dictionary<string, Queue<string>> answers = new Dictionary<string, Queue<string>>();
         readonly System.Windows.Forms.Timer inbox = new System.Windows.Forms.Timer { Interval = 200 };
         readonly string messages = System.Environment.GetEnvironmentVariable("WEBVIEW2_STUB_MESSAGES");
         long read;
@@ -86,7 +91,6 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2Environment Environment { get; private set; }
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public string Source { get; private set; } = "about:blank";
-        /// <summary>The page text last loaded (stand-in only; the real engine renders it).</summary>
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
@@ -108,7 +112,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, starting);
             string text = starting.Cancel ? null : Fetch(uri);
             Log("navigate " + uri + (starting.Cancel ? " cancelled" : text == null ? " failed" : " ok " + text.Length + " chars"));
-            if (text != null) { Source = uri; SourceChanged?.Invoke(this, EventArgs.Empty); }
+            if (!starting.Cancel) { Source = uri; SourceChanged?.Invoke(this, EventArgs.Empty); }
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = text != null });
         }
 
@@ -116,12 +120,22 @@ namespace Microsoft.Web.WebView2.Core
 
         public void PostWebMessageAsJson(string webMessageAsJson) { Log("post " + Source + " " + webMessageAsJson); }
 
-        public Task<string> ExecuteScriptAsync(string javaScript) { Log("script " + Source + " " + javaScript); return Task.FromResult("null"); }
+        public Task<string> ExecuteScriptAsync(string javaScript) { Log("script " + Source + " " + javaScript); return Task.FromResult(Answer() ?? "null"); }
 
         public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson)
         {
             Log("devtools " + methodName + " " + parametersAsJson);
-            return Task.FromResult(methodName == "Runtime.evaluate" ? "{\"result\":{\"type\":\"undefined\"}}" : "{}");
+            if (methodName != "Runtime.evaluate") return Task.FromResult("{}");
+            string answer = Answer();
+            return Task.FromResult(answer == null ? "{\"result\":{\"type\":\"undefined\"}}" : "{\"result\":{\"type\":\"object\",\"value\":" + answer + "}}");
+        }
+
+        /// <summary>Takes the next answer given for the current page's host, or null.</summary>
+        string Answer()
+        {
+            Uri current;
+            Queue<string> queue;
+            return Uri.TryCreate(Source, UriKind.Absolute, out current) && answers.TryGetValue(current.Host, out queue) && queue.Count > 0 ? queue.Dequeue() : null;
         }
 
         /// <summary>Delivers one web message as if the current page had posted it.</summary>
@@ -167,7 +181,14 @@ namespace Microsoft.Web.WebView2.Core
             foreach (string line in lines)
             {
                 int space = line.IndexOf(' ');
-                if (space > 0 && Uri.TryCreate(Source, UriKind.Absolute, out current) && current.Host == line.Substring(0, space)) Deliver(line.Substring(space + 1).Trim());
+                if (space <= 0) continue;
+                string host = line.Substring(0, space), rest = line.Substring(space + 1).Trim();
+                if (rest.StartsWith("answer ", StringComparison.Ordinal))
+                {
+                    if (!answers.ContainsKey(host)) answers[host] = new Queue<string>();
+                    answers[host].Enqueue(rest.Substring(7).Trim());
+                }
+                else if (Uri.TryCreate(Source, UriKind.Absolute, out current) && current.Host == host) Deliver(rest);
             }
         }
 
