@@ -113,6 +113,47 @@ namespace Tests
     }
 
     [TestFixture]
+    public sealed class Chat
+    {
+        static void Pump(Func<bool> done) { var until = DateTime.UtcNow.AddSeconds(20); while (!done() && DateTime.UtcNow < until) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); } }
+
+        /// <summary>The chat window as the program opens it, its page's messages played through the WebView2 stand-in.</summary>
+        [Test] public void CapturesPiFromTheChatTranslatesDemoBatchesOfOneToFourAndComposes()
+        {
+            var log = Path.Combine(Servers.Temp(), "web.log");
+            Func<string> posts = () => File.Exists(log) ? File.ReadAllText(log) : "";
+            Environment.SetEnvironmentVariable("WEBVIEW2_STUB_LOG", log);
+            using (var session = Servers.SignIn(Servers.Temp(), "13800138006"))
+            {
+                Program.Public = session;
+                var chat = new ChatWindow(false, false, true);
+                chat.Show();
+                Pump(() => posts().Contains("navigate https://web.whatsapp.com/"));
+                var page = ((Microsoft.Web.WebView2.WinForms.WebView2)typeof(ChatWindow).GetField("view", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(chat)).CoreWebView2;
+                page.Deliver("{\"type\":\"pi-capture\",\"id\":\"p1\",\"chat\":{\"id\":\"254700000001@c.us\",\"label\":\"Amina\"},\"messages\":[{\"id\":\"false_254700000001@c.us_A1\",\"role\":\"in\",\"text\":\"I need 6 by 6 feet.\"}]}");
+                Pump(() => posts().Contains("pi-capture-result"));
+                StringAssert.Contains("{\"type\":\"pi-capture-result\",\"id\":\"p1\"}", posts());
+
+                typeof(ChatWindow).GetMethod("Navigate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(chat, new object[] { true, false });
+                foreach (var message in new[] { "{\"type\":\"ready\"}", "{\"type\":\"scope\",\"generation\":1}",
+                    "{\"type\":\"translate\",\"id\":\"b5\",\"generation\":1,\"items\":[" + string.Join(",", Enumerable.Range(1, 5).Select(i => "{\"id\":\"m" + i + "\",\"role\":\"in\",\"text\":\"Do you have this model in stock?\"}")) + "]}",
+                    "{\"type\":\"translate\",\"id\":\"b1\",\"generation\":1,\"items\":[{\"id\":\"m1\",\"role\":\"in\",\"text\":\"Do you have this model in stock?\"}]}",
+                    "{\"type\":\"compose-scope\",\"generation\":1}",
+                    "{\"type\":\"compose-request\",\"generation\":1,\"id\":\"c1\",\"data\":{\"text\":\"我会核对运费，明天回复你。\",\"target\":\"en\"}}" })
+                    page.Deliver(message);
+                Pump(() => posts().Contains("compose-result"));
+                StringAssert.Contains("{\"type\":\"result\",\"id\":\"b1\",\"items\":[{\"id\":\"m1\",\"text\":\"这个型号有现货吗？\"}]}", posts());
+                StringAssert.DoesNotContain("\"b5\"", posts());
+                StringAssert.Contains("\"translation\":\"I will check the shipping cost and reply to you tomorrow.\"", posts());
+                chat.Quit();
+                Pump(() => chat.IsDisposed);
+                Assert.IsTrue(chat.IsDisposed);
+            }
+            Environment.SetEnvironmentVariable("WEBVIEW2_STUB_LOG", null);
+        }
+    }
+
+    [TestFixture]
     public sealed class Updates
     {
         static readonly string Key = File.ReadAllText(Path.Combine(TestContext.CurrentContext.TestDirectory, "feed-key.xml"));

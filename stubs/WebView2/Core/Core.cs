@@ -5,7 +5,9 @@
 // navigated to as Source even when the page can't load. Web messages are delivered from the file
 // named by WEBVIEW2_STUB_MESSAGES (one line per message: "<host> <json>"); a line
 // "<host> answer <json>" gives what the page's script answers to the next ExecuteScriptAsync (or
-// DevTools Runtime.evaluate) on that host, "null" (undefined) when none is given. Every
+// DevTools Runtime.evaluate) on that host, "null" (undefined) when none is given. One reader takes
+// the lines in order for every view of the process, so an answer is in place before the messages
+// written after it arrive. Every
 // PostWebMessageAsJson, ExecuteScriptAsync and navigation is written to WEBVIEW2_STUB_LOG (or
 // standard output).
 using System;
@@ -73,17 +75,21 @@ namespace Microsoft.Web.WebView2.Core
     {
         readonly Dictionary<string, string> folders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly List<string> filters = new List<string>();
-        readonly Dictionary<string, Queue<string>> answers = new Dictionary<string, Queue<string>>();
-        readonly System.Windows.Forms.Timer inbox = new System.Windows.Forms.Timer { Interval = 200 };
-        readonly string messages = System.Environment.GetEnvironmentVariable("WEBVIEW2_STUB_MESSAGES");
-        long read;
+        static readonly Dictionary<string, Queue<string>> answers = new Dictionary<string, Queue<string>>();
+        static readonly List<CoreWebView2> views = new List<CoreWebView2>();
+        static readonly string messages = System.Environment.GetEnvironmentVariable("WEBVIEW2_STUB_MESSAGES");
+        static System.Windows.Forms.Timer inbox;
+        static long read;
         int scripts;
 
         public CoreWebView2(CoreWebView2Environment environment)
         {
             Environment = environment;
             if (string.IsNullOrEmpty(messages)) return;
+            views.Add(this);
+            if (inbox != null) return;
             read = File.Exists(messages) ? new FileInfo(messages).Length : 0;
+            inbox = new System.Windows.Forms.Timer { Interval = 200 };
             inbox.Tick += delegate { Poll(); };
             inbox.Start();
         }
@@ -162,7 +168,7 @@ namespace Microsoft.Web.WebView2.Core
             return file.StartsWith(folder, StringComparison.Ordinal) && File.Exists(file) ? File.ReadAllText(file, Encoding.UTF8) : null;
         }
 
-        void Poll()
+        static void Poll()
         {
             if (!File.Exists(messages)) return;
             string[] lines;
@@ -188,11 +194,12 @@ namespace Microsoft.Web.WebView2.Core
                     if (!answers.ContainsKey(host)) answers[host] = new Queue<string>();
                     answers[host].Enqueue(rest.Substring(7).Trim());
                 }
-                else if (Uri.TryCreate(Source, UriKind.Absolute, out current) && current.Host == host) Deliver(rest);
+                else foreach (var view in views.ToArray())
+                    if (Uri.TryCreate(view.Source, UriKind.Absolute, out current) && current.Host == host) view.Deliver(rest);
             }
         }
 
-        internal void Close() { inbox.Dispose(); }
+        internal void Close() { views.Remove(this); }
 
         static void Log(string line)
         {
