@@ -4,15 +4,16 @@
 // completeFill and cancelFill for that fill, and knowledgeTarget, previewKnowledge and
 // fillKnowledge for the knowledge window, whose target token names the chat it was given.
 (function () {
-  var chat = window.BLY_CHAT, generation = 0, key = null, next = 0, request = null, fill = null, translation = "", jobs = {}, box;
-  function $(name) { return box.querySelector("[name=" + name + "]"); }
+  var chat = window.BLY_CHAT, generation = 0, key = null, next = 0, request = null, fill = null, translation = "", jobs = {}, $;
   function say(text) { $("status").textContent = text; }
   function scope() {
     if (chat.key() === key) return;
     key = chat.key();
     generation++;
     request = fill = null;
+    translation = "";
     jobs = {};
+    if ($) $("result").textContent = "";
     chat.post({ type: "compose-scope", generation: generation });
   }
   function target() { return "t" + generation; }
@@ -32,7 +33,7 @@
   }
   function same(token) { scope(); return token === target(); }
   chat.listen(function (data) {
-    if (data.type === "state") { if (box) $("send").disabled = $("fill").disabled = data.composeLive === false; }
+    if (data.type === "state") { if ($) $("send").disabled = $("fill").disabled = data.composeLive === false; }
     else if (data.type === "compose-copy-result") say(data.error || "译文已复制。");
     else if (data.type === "compose-result" && data.id === request) {
       request = null;
@@ -90,8 +91,7 @@
     }
   };
   document.addEventListener("DOMContentLoaded", function () {
-    box = chat.section("中文输入");
-    box.insertAdjacentHTML("beforeend", "<textarea name='text' rows='4' style='width:100%;box-sizing:border-box' placeholder='写中文，点“翻译到下方输入框”'></textarea>" +
+    $ = chat.section("中文输入", "<textarea name='text' rows='4' style='width:100%;box-sizing:border-box' placeholder='写中文，点“翻译到下方输入框”'></textarea>" +
       "<select name='target'><option value='en'>英语</option><option value='fr'>法语</option><option value='es'>西班牙语</option><option value='pt'>葡萄牙语</option><option value='ar'>阿拉伯语</option></select> " +
       "<button name='send'>翻译到下方输入框</button><div name='result' style='margin:4px 0;white-space:pre-wrap'></div>" +
       "<button name='fill'>再次填入</button> <button name='copy'>复制译文</button><div name='status' style='color:#6b6f76'></div>");

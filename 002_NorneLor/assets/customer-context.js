@@ -5,8 +5,7 @@
 // window.__BLY_ASSIST__, which the host asks before it clicks or types.
 (function () {
   var chat = window.BLY_CHAT, rules = window.BLY_ASSIST_RULES, overview = window.BLY_OVERVIEW;
-  var data = null, knowledge = { categories: [], assignments: {} }, selected = "", next = 0, pending = null, reply = "", box;
-  function $(name) { return box.querySelector("[name=" + name + "]"); }
+  var data = null, knowledge = { categories: [], assignments: {} }, selected = "", next = 0, pending = null, reply = "", $;
   function options(select, values, labels) {
     var value = select.value;
     select.innerHTML = "";
@@ -24,7 +23,7 @@
     return value;
   }
   function render() {
-    box.hidden = !data;
+    $.part.hidden = !data;
     if (!data) return;
     var ids = Object.keys(data.chats);
     options($("chat"), [""].concat(ids), ["当前聊天"].concat(ids.map(function (id) { return data.chats[id].label || id; })));
@@ -77,7 +76,8 @@
     allowSearch: function (request, text) { return !!pending && pending.request === request && pending.text === text && document.activeElement === searchBox(); }
   };
   chat.listen(function (d) {
-    if (d.type === "state") { data = null; if (box) render(); return; }
+    // The host leaves a stored chat's view when assist is turned off; the state says which view is on.
+    if (d.type === "state") { data = null; if (d.composeLive) selected = ""; if ($) render(); return; }
     if (d.type === "assist-data") data = d.data;
     else if (d.type === "knowledge-index") knowledge = d.data;
     else if (d.type === "knowledge-reply-result") {
@@ -86,11 +86,10 @@
     }
     else if (/^assist-(.*-)?(saved|result)$|^knowledge-assigned$/.test(d.type)) $("status").textContent = d.error || "已完成。";
     else return;
-    if (box) render();
+    if ($) render();
   });
   document.addEventListener("DOMContentLoaded", function () {
-    box = chat.section("客户辅助");
-    box.insertAdjacentHTML("beforeend", "<select name='chat'></select> <button name='refresh'>刷新</button> <button name='close'>关闭辅助</button>" +
+    $ = chat.section("客户辅助", "<select name='chat'></select> <button name='refresh'>刷新</button> <button name='close'>关闭辅助</button>" +
       "<div name='nav'><button name='open'>打开这位客户</button> <button name='search'>搜索客户</button></div><pre name='info' style='white-space:pre-wrap'></pre>" +
       "<div>行业 <select name='industry'></select> 跟进 <select name='phase'></select> 阶段 <select name='stage'></select> <button name='settings'>保存设置</button></div>" +
       "<div><select name='kind'><option value='overview'>客户概览</option><option value='customer'>客户资料</option><option value='country'>国家资料</option></select> <select name='field'></select></div>" +

@@ -2,8 +2,7 @@
 // draft's translation, and the customer's last message read in Chinese. Each column asks the host
 // through four-request within the chat's recovery scope and shows what comes back.
 (function () {
-  var chat = window.BLY_CHAT, next = 0, asked = {}, box;
-  function $(name) { return box.querySelector("[name=" + name + "]"); }
+  var chat = window.BLY_CHAT, next = 0, asked = {}, $;
   function ask(op, data) {
     var scope = window.BLY_RECOVERY;
     scope.check();
@@ -18,12 +17,11 @@
     delete asked[d.id];
   });
   document.addEventListener("DOMContentLoaded", function () {
-    box = chat.section("四栏双语候选");
-    box.insertAdjacentHTML("beforeend", "<textarea name='text' rows='3' style='width:100%;box-sizing:border-box' placeholder='中文草稿'></textarea>" +
+    $ = chat.section("四栏双语候选", "<textarea name='text' rows='3' style='width:100%;box-sizing:border-box' placeholder='中文草稿'></textarea>" +
       "<button name='ask-draft'>起草候选</button> <button name='ask-translate'>译成英文</button> <button name='ask-incoming'>读懂来信</button>" +
       "<pre name='draft' style='white-space:pre-wrap'></pre><pre name='translate' style='white-space:pre-wrap'></pre><pre name='incoming' style='white-space:pre-wrap'></pre>");
     $("ask-draft").onclick = function () {
-      ask("draft", { text: $("text").value, messages: chat.rows().slice(-20).map(function (row) { return { role: chat.role(row), text: chat.text(row) }; }) });
+      ask("draft", { text: $("text").value, messages: chat.recent(20) });
     };
     $("ask-translate").onclick = function () { ask("translate", { text: $("text").value, target: "en" }); };
     $("ask-incoming").onclick = function () {

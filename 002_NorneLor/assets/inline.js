@@ -39,13 +39,18 @@
       }
       return panel;
     },
-    section: function (title) {
+    // Adds a titled section with the given markup to the panel; returns the finder of its parts
+    // by name, and the section itself as .part.
+    section: function (title, html) {
       var part = document.createElement("section");
-      part.innerHTML = "<h4 style='margin:8px 0 4px'></h4>";
+      part.innerHTML = "<h4 style='margin:8px 0 4px'></h4>" + html;
       part.firstChild.textContent = title;
       chat.panel().insertBefore(part, document.getElementById("bly-status"));
-      return part;
+      var find = function (name) { return part.querySelector("[name=" + name + "]"); };
+      find.part = part;
+      return find;
     },
+    recent: function (count) { return chat.rows().slice(-count).map(function (row) { return { role: chat.role(row), text: chat.text(row) }; }); },
     say: function (text) { chat.panel(); document.getElementById("bly-status").textContent = text; },
     watch: function (handler) {
       var timer = 0;

@@ -2,9 +2,7 @@
 // make one for this chat or show one, and shows each answer; "查看存档" tells the host that a
 // stored chat, not the live one, is being looked at.
 (function () {
-  var chat = window.BLY_CHAT, next = 0, asked = {}, box;
-  function $(name) { return box.querySelector("[name=" + name + "]"); }
-  function messages() { return chat.rows().slice(-30).map(function (row) { return { role: chat.role(row), text: chat.text(row) }; }); }
+  var chat = window.BLY_CHAT, next = 0, asked = {}, $;
   function ask(op, data) {
     var scope = window.BLY_RECOVERY;
     scope.check();
@@ -19,12 +17,11 @@
     delete asked[d.id];
   });
   document.addEventListener("DOMContentLoaded", function () {
-    box = chat.section("追回看板");
-    box.insertAdjacentHTML("beforeend", "<button name='analyze'>分析当前聊天</button> <button name='list'>跟进列表</button> <button name='task'>生成跟进任务</button><br>" +
+    $ = chat.section("追回看板", "<button name='analyze'>分析当前聊天</button> <button name='list'>跟进列表</button> <button name='task'>生成跟进任务</button><br>" +
       "<input name='task-id' placeholder='任务编号'> <button name='detail'>任务详情</button> <label><input type='checkbox' name='archive'> 查看存档</label><pre name='out' style='white-space:pre-wrap'></pre>");
-    $("analyze").onclick = function () { ask("analyze", { chat: chat.title(), messages: messages() }); };
+    $("analyze").onclick = function () { ask("analyze", { chat: chat.title(), messages: chat.recent(30) }); };
     $("list").onclick = function () { ask("list", {}); };
-    $("task").onclick = function () { ask("task", { chat: chat.title(), messages: messages() }); };
+    $("task").onclick = function () { ask("task", { chat: chat.title(), messages: chat.recent(30) }); };
     $("detail").onclick = function () { ask("detail", { task: $("task-id").value }); };
     $("archive").onchange = function () { chat.post({ type: "coach-view", live: !$("archive").checked }); };
   });

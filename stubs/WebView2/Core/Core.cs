@@ -7,9 +7,8 @@
 // "<host> answer <json>" gives what the page's script answers to the next ExecuteScriptAsync (or
 // DevTools Runtime.evaluate) on that host, "null" (undefined) when none is given. One reader takes
 // the lines in order for every view of the process, so an answer is in place before the messages
-// written after it arrive. Every
-// PostWebMessageAsJson, ExecuteScriptAsync and navigation is written to WEBVIEW2_STUB_LOG (or
-// standard output).
+// written after it arrive. Every PostWebMessageAsJson, ExecuteScriptAsync and navigation is
+// written to WEBVIEW2_STUB_LOG (or standard output).
 using System;
 using System.Collections.Generic;
 using System.IO;
