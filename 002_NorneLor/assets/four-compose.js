@@ -2,14 +2,10 @@
 // draft's translation, and the customer's last message read in Chinese. Each column asks the host
 // through four-request within the chat's recovery scope and shows what comes back.
 (function () {
-  var chat = window.BLY_CHAT, next = 0, asked = {}, $;
+  var chat = window.BLY_CHAT, asked = {}, $;
   function ask(op, data) {
-    var scope = window.BLY_RECOVERY;
-    scope.check();
-    var id = "f" + ++next;
-    asked[id] = op;
+    asked[window.BLY_RECOVERY.ask("four-request", op, data)] = op;
     $(op).textContent = "正在处理…";
-    chat.post({ type: "four-request", generation: scope.generation, id: id, op: op, data: data });
   }
   chat.listen(function (d) {
     if (d.type !== "four-result" || !asked[d.id]) return;

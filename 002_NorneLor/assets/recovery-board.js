@@ -2,14 +2,10 @@
 // make one for this chat or show one, and shows each answer; "查看存档" tells the host that a
 // stored chat, not the live one, is being looked at.
 (function () {
-  var chat = window.BLY_CHAT, next = 0, asked = {}, $;
+  var chat = window.BLY_CHAT, asked = {}, $;
   function ask(op, data) {
-    var scope = window.BLY_RECOVERY;
-    scope.check();
-    var id = "r" + ++next;
-    asked[id] = op;
+    asked[window.BLY_RECOVERY.ask("coach-request", op, data)] = op;
     $("out").textContent = "正在处理…";
-    chat.post({ type: "coach-request", id: id, op: op, generation: scope.generation, data: data });
   }
   chat.listen(function (d) {
     if (d.type !== "coach-result" || !asked[d.id]) return;
