@@ -50,7 +50,6 @@
       find.part = part;
       return find;
     },
-    recent: function (count) { return chat.rows().slice(-count).map(function (row) { return { role: chat.role(row), text: chat.text(row) }; }); },
     say: function (text) { chat.panel(); document.getElementById("bly-status").textContent = text; },
     watch: function (handler) {
       var timer = 0;

@@ -234,7 +234,6 @@ namespace NorneLor
                     standard ? new Action(OpenPi) : null,
                     standard ? new Action(OpenKnowledge) : null);
                 if (standardMode) toolbar.AddAccountSync(OpenAccount);
-                inlineVoice = new InlineVoiceHost(translator.Request, Post, () => !locked && !IsDisposed, Path.Combine(profile, "voice-browser"), OpenVoice);
                 var publicOwner = Program.Public;
                 // The Ended handler posts onto the UI thread and does nothing if the window has no
                 // handle yet or is disposed; if an exit preparation is running, its finally block
