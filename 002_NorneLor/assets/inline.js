@@ -40,15 +40,13 @@
       return panel;
     },
     // Adds a titled section with the given markup to the panel; returns the finder of its parts
-    // by name, and the section itself as .part.
+    // by name.
     section: function (title, html) {
       var part = document.createElement("section");
       part.innerHTML = "<h4 style='margin:8px 0 4px'></h4>" + html;
       part.firstChild.textContent = title;
       chat.panel().insertBefore(part, document.getElementById("bly-status"));
-      var find = function (name) { return part.querySelector("[name=" + name + "]"); };
-      find.part = part;
-      return find;
+      return function (name) { return part.querySelector("[name=" + name + "]"); };
     },
     say: function (text) { chat.panel(); document.getElementById("bly-status").textContent = text; },
     watch: function (handler) {
