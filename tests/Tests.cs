@@ -115,7 +115,7 @@ namespace Tests
     [TestFixture]
     public sealed class Chat
     {
-        static void Pump(Func<bool> done) { var until = DateTime.UtcNow.AddSeconds(20); while (!done() && DateTime.UtcNow < until) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); } }
+        internal static void Pump(Func<bool> done) { var until = DateTime.UtcNow.AddSeconds(20); while (!done() && DateTime.UtcNow < until) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); } }
 
         /// <summary>The chat window as the program opens it, its page's messages played through the WebView2 stand-in.</summary>
         [Test] public void CapturesPiFromTheChatTranslatesDemoBatchesOfOneToFourAndComposes()
@@ -216,12 +216,34 @@ namespace Tests
     [TestFixture]
     public sealed class Pages
     {
-        [Test] public void PiEditorPageTakesTheAccountGate()
+        [Test] public void PiEditorPageTakesTheAccountGateAndACancelledRequestKeepsItsIdUntilItEnds()
         {
             var assets = Path.Combine(TestContext.CurrentContext.TestDirectory, "assets");
             var page = PublicPiEditorSource.Transform(File.ReadAllText(Path.Combine(assets, "pi-workbench.html")));
             StringAssert.Contains("/public-pi/pi-native.mjs", page);
             StringAssert.Contains("window.BLY_PUBLIC_PI_GATE.bind(", page);
+
+            var log = Path.Combine(Servers.Temp(), "web.log");
+            Func<string> posts = () => File.Exists(log) ? File.ReadAllText(log) : "";
+            Environment.SetEnvironmentVariable("WEBVIEW2_STUB_LOG", log);
+            using (var session = Servers.SignIn(Servers.Temp(), "13800138007"))
+            {
+                Program.Public = session;
+                var folder = Servers.Temp();
+                var pi = new PiWindow(assets, Path.Combine(folder, "pi-browser"), new PiStore(folder), () => { });
+                pi.Show();
+                Chat.Pump(() => posts().Contains("navigate https://pi-desktop.local/pi-workbench.html"));
+                var view = ((Microsoft.Web.WebView2.WinForms.WebView2)typeof(PiWindow).GetField("web", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pi)).CoreWebView2;
+                string id = "0d6f2a10-0000-4000-8000-00000000000a", request = "{\"type\":\"pi-native-request\",\"id\":\"" + id + "\",\"op\":\"request\",\"accountId\":\"" + session.UserId + "\",\"epoch\":" + session.Epoch + ",\"payload\":{\"action\":\"head\"}}";
+                view.Deliver(request);
+                view.Deliver("{\"type\":\"pi-native-cancel\",\"id\":\"" + id + "\"}");
+                view.Deliver(request);
+                Chat.Pump(() => posts().Contains("pi_cancelled"));
+                StringAssert.Contains("\"id\":\"" + id + "\",\"error\":\"pi_request_busy\"", posts());
+                StringAssert.Contains("\"id\":\"" + id + "\",\"error\":\"pi_cancelled\"", posts());
+                pi.Shutdown();
+            }
+            Environment.SetEnvironmentVariable("WEBVIEW2_STUB_LOG", null);
         }
     }
 

@@ -120,14 +120,15 @@ internal sealed class KnowledgeFiles {
         }
         // On a mismatch the upload stays pending with its chunks until cancelled.
         if (hash != S(v, "sha256")) throw new InvalidOperationException("附件校验不一致，请重新选择文件。");
-        pending.Remove("next"); pending["sha256"] = hash;
+        // A copy is saved, so a failed write or move leaves the pending state whole for a retry.
+        var meta = new Dictionary<string, object>(pending); meta.Remove("next"); meta["sha256"] = hash;
         // The saved metadata carries id, name, mime, size, chunks and sha256, the fields
         // References checks.
-        File.WriteAllBytes(Path.Combine(Dir(id, true), "meta.dpapi"), Seal(Encoding.UTF8.GetBytes(json.Serialize(pending))));
+        File.WriteAllBytes(Path.Combine(Dir(id, true), "meta.dpapi"), Seal(Encoding.UTF8.GetBytes(json.Serialize(meta))));
         // Metadata is written before the rename, so the final directory appears only once
         // complete.
         Directory.Move(Dir(id, true), Dir(id)); uploads.Remove(id);
-        return pending;
+        return meta;
     }
 }
 }

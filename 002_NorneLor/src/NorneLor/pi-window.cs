@@ -207,7 +207,11 @@ namespace NorneLor {
             string id = Program.Str(data, "id");
             if (!Regex.IsMatch(id, "^[0-9]{1,12}$")) return;
             try {
-                string name = Path.GetFileName(Program.Str(data, "name"));
+                // Characters a path may not hold make GetFileName throw on Windows, so they become
+                // underscores before the folder parts are removed.
+                string name = Program.Str(data, "name");
+                foreach (char c in Path.GetInvalidPathChars()) name = name.Replace(c, '_');
+                name = Path.GetFileName(name);
                 if (name.Length == 0 || name.Length > 160 || (!name.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !name.EndsWith(".json", StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("只支持保存PI PDF和JSON备份。");
                 // Any character Windows forbids in a file name becomes an underscore.
                 foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');

@@ -222,8 +222,9 @@ namespace NorneLor
                 // The id must be 36 characters of lowercase hex and hyphens, the shape of a
                 // hyphenated GUID string.
                 if (!Regex.IsMatch(id, "^[a-f0-9-]{36}$")) return;
-                // A cancel signals the matching request's token and skips the account checks.
-                if (type == "pi-native-cancel") { if (requests.TryGetValue(id, out cancellation)) cancellation.Cancel(); return; }
+                // A cancel signals the matching request's token and skips the account checks; the
+                // request itself still owns its entry and frees it when it ends.
+                if (type == "pi-native-cancel") { CancellationTokenSource pending; if (requests.TryGetValue(id, out pending)) pending.Cancel(); return; }
                 Check();
                 if (!canUse()) throw new InvalidOperationException("pi_window_unavailable");
                 string op = S(message, "op");
