@@ -13,7 +13,6 @@ using System.Windows.Forms;
 
 namespace RalveLorUpdates
 {
-    // 实现：各类用户动作
     internal sealed partial class UpdateWindow : Form
     {
 		private async void check_Click(object s, EventArgs e) {await Check();}
