@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the update feed at https://updates.example (point the app at it with
  * RALVELOR_UPDATES_URL=http://127.0.0.1:<port>). It serves /updates/v1/catalog.json, a catalog
- * envelope signed RS256 with feed-key.xml (whose public half is in 002_NorneLor/RalveLorUpdates.Trust.json),
+ * envelope signed RS256 with feed-key.xml (whose public half is in NorneLor/RalveLorUpdates.Trust.json),
  * offering one release of the given installer file, and /updates/artifacts/<file name>.
  * Usage: UpdateFeedStub.exe <installer.exe> [port=8791] [version=0.1.16] [build=16] [tamper=none|catalog|artifact]
  */

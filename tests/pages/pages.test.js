@@ -3,7 +3,7 @@
 const { test } = require("node:test");
 const assert = require("node:assert");
 const fs = require("fs"), path = require("path"), { JSDOM } = require("jsdom");
-const assets = path.join(__dirname, "..", "..", "002_NorneLor", "assets");
+const assets = path.join(__dirname, "..", "..", "NorneLor", "assets");
 const injected = ["inline.js", "compose.js", "pi-rules.js", "pi-capture.js", "assist-rules.js", "customer-overview-model.js", "customer-context.js"];
 const settle = () => new Promise(r => setTimeout(r, 50));
 
