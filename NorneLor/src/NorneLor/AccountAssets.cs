@@ -79,7 +79,7 @@ internal sealed class AccountAssets {
     /// copy, and Check runs after it so a cancellation raised inside the callback takes effect
     /// immediately.
     /// </summary>
-    void Report(Operation op,string action,string state="running"){Check(op);var p=new Dictionary<string,object>{{"phase",op.Phase},{"action",action},{"state",state},{"name",op.Name},{"size",op.Size},{"bytes",Math.Min(op.Size,op.Completed*196608L)},{"completedChunks",op.Completed},{"chunks",op.Chunks},{"fileIndex",op.FileIndex},{"fileCount",op.FileCount}};latest=p;if(op.Progress!=null)op.Progress(new Dictionary<string,object>(p));Check(op);}
+    void Report(Operation op,string action,string state="running"){Check(op);var p=new Dictionary<string,object>{{"phase",op.Phase},{"action",action},{"state",state},{"name",op.Name},{"size",op.Size},{"bytes",Math.Min(op.Size,op.Completed*(long)KnowledgeFiles.ChunkSize)},{"completedChunks",op.Completed},{"chunks",op.Chunks},{"fileIndex",op.FileIndex},{"fileCount",op.FileCount}};latest=p;if(op.Progress!=null)op.Progress(new Dictionary<string,object>(p));Check(op);}
     /// <summary>
     /// Resets the per-file counters from the reference metadata. Its size and chunks must convert
     /// to int.

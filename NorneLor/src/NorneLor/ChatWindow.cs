@@ -230,7 +230,7 @@ namespace NorneLor
                     delegate { Hide(); },
                     null,
                     delegate { Quit(); },
-                    "0.1.15", new Action(OpenVoice),
+                    PublicSession.Version, new Action(OpenVoice),
                     standard ? new Action(OpenPi) : null,
                     standard ? new Action(OpenKnowledge) : null);
                 if (standardMode) toolbar.AddAccountSync(OpenAccount);

@@ -63,7 +63,7 @@ namespace NorneLor
                                 {
                                     if (!session.IsAuthenticated || session.Epoch != generation || session.UserId != owner)
                                         throw new InvalidOperationException("session_changed");
-                                }, @"Local\NorneLorPilot010");
+                                }, PublicProfileImport.OwnerMutex);
                                 // Cleared after success so a later pass after re-login does not
                                 // import again.
                                 importSource = null;

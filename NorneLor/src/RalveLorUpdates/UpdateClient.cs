@@ -108,13 +108,13 @@ namespace RalveLorUpdates {
             if (File.Exists(sequenceFile) && !(long.TryParse(File.ReadAllText(sequenceFile), out current) && current>=0)) throw new UpdateProblem("本机更新记录无法核对，原版本保持。");
             using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct)) {
                 timeout.CancelAfter(20000);
-                using (var response = await http.GetAsync(UpdateSettings.Url("https://updates.example/updates/v1/catalog.json"), HttpCompletionOption.ResponseHeadersRead, timeout.Token)) {
+                using (var response = await http.GetAsync(UpdateSettings.Url(Policy.CatalogUrl), HttpCompletionOption.ResponseHeadersRead, timeout.Token)) {
                     RequireOk(response);
                     using (var source = await response.Content.ReadAsStreamAsync())
                     using (var memory = new MemoryStream()) {
                         // The catalog body is capped at 256 KiB. No expected length is given, so
                         // only the cap applies.
-                        await Copy(source, memory, 262144, -1, null, timeout.Token);
+                        await Copy(source, memory, Policy.MaxCatalog, -1, null, timeout.Token);
                         byte[] envelope = memory.ToArray(); long sequence;
                         Release release = policy.Select(envelope, current, DateTimeOffset.UtcNow, out sequence);
                         var d = Policy.Obj(new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(envelope)));
