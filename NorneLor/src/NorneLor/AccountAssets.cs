@@ -141,15 +141,15 @@ internal sealed class AccountAssets {
         return value;
     }
     async Task<Dictionary<string,object>> Upload(Operation op,Dictionary<string,object> local,string entry){
-        string hash="local:"+S(local,"id");string remoteKey="pending:"+S(local,"id");object raw;
+        string localKey="local:"+S(local,"id");string pendingKey="pending:"+S(local,"id");object raw;
         // When the map holds a committed record with unchanged metadata, it is returned without
         // any server call.
-        if(map.TryGetValue(hash,out raw)){var cached=raw as Dictionary<string,object>;if(cached!=null && Same(cached,local)){op.Completed=op.Chunks;Report(op,"cached","running");return Copy(cached);}}
+        if(map.TryGetValue(localKey,out raw)){var cached=raw as Dictionary<string,object>;if(cached!=null && Same(cached,local)){op.Completed=op.Chunks;Report(op,"cached","running");return Copy(cached);}}
         Check(op);
         // Re-reads the stored file's metadata so a file that changed since the reference was made
         // is not uploaded.
         var current=files.Meta(S(local,"id"));if(!Same(current,local))throw new InvalidOperationException("本机附件已变化，原内容保留。");
-        Dictionary<string,object> pending=map.TryGetValue(remoteKey,out raw)?raw as Dictionary<string,object>:null;
+        Dictionary<string,object> pending=map.TryGetValue(pendingKey,out raw)?raw as Dictionary<string,object>:null;
         // Resumes only from a matching pending record with a well-formed entry. The saved entry
         // replaces the computed one so the resumed upload stays under its original entry.
         if(pending!=null && Same(pending,local) && Regex.IsMatch(S(pending,"entry"),"^[a-f0-9]{64}$"))entry=S(pending,"entry");else pending=null;
@@ -163,15 +163,15 @@ internal sealed class AccountAssets {
             if(id.Length==0){
                 // The request id is generated and saved before begin is sent, so a retry after a
                 // lost begin reply reuses the same id.
-                var reqId=pending==null?"":S(pending,"request_id");if(reqId.Length==0){reqId=Guid.NewGuid().ToString("N");pending=Copy(local);pending["id"]="";pending["entry"]=entry;pending["request_id"]=reqId;pending["next_chunk"]=0;Check(op);map[remoteKey]=pending;Save(op);}
+                var reqId=pending==null?"":S(pending,"request_id");if(reqId.Length==0){reqId=Guid.NewGuid().ToString("N");pending=Copy(local);pending["id"]="";pending["entry"]=entry;pending["request_id"]=reqId;pending["next_chunk"]=0;Check(op);map[pendingKey]=pending;Save(op);}
                 try{
                     var begin=await Send(op,new Dictionary<string,object>{{"action","begin"},{"entry",entry},{"request_id",reqId},{"name",local["name"]},{"mime",local["mime"]},{"size",local["size"]}});
                     id=S((Dictionary<string,object>)begin["asset"],"id");
-                }catch(InvalidOperationException exception){if(exception.Message=="asset_not_found"){Check(op);map.Remove(remoteKey);Save(op);}throw;}
+                }catch(InvalidOperationException exception){if(exception.Message=="asset_not_found"){Check(op);map.Remove(pendingKey);Save(op);}throw;}
                 if(!Regex.IsMatch(id,"^[a-f0-9]{32}$"))throw new InvalidOperationException("附件上传编号无效。");
                 // Once begin returns a valid server id, the pending record is rewritten with
                 // next_chunk 0 and sending starts from chunk 0.
-                pending=Copy(local);pending["id"]=id;pending["entry"]=entry;pending["request_id"]=reqId;pending["next_chunk"]=0;nextIndex=0;Check(op);map[remoteKey]=pending;Save(op);
+                pending=Copy(local);pending["id"]=id;pending["entry"]=entry;pending["request_id"]=reqId;pending["next_chunk"]=0;nextIndex=0;Check(op);map[pendingKey]=pending;Save(op);
             }
             // Each confirmation must echo the asset id and chunk index. next_chunk is saved after
             // every confirmed chunk, so a retry continues after the last one the server accepted.
@@ -180,15 +180,15 @@ internal sealed class AccountAssets {
                 Dictionary<string,object> confirm;
                 try{
                     confirm=await Send(op,new Dictionary<string,object>{{"action","chunk"},{"entry",entry},{"asset",id},{"index",index},{"data",chunk["data"]}});
-                }catch(InvalidOperationException exception){if(exception.Message=="asset_not_found"){Check(op);map.Remove(remoteKey);Save(op);}throw;}
+                }catch(InvalidOperationException exception){if(exception.Message=="asset_not_found"){Check(op);map.Remove(pendingKey);Save(op);}throw;}
                 var confirmed=(Dictionary<string,object>)confirm["asset"];
                 if(S(confirmed,"id")!=id || !confirmed.ContainsKey("index") || Convert.ToInt32(confirmed["index"])!=index)throw new InvalidOperationException("附件上传分块确认不匹配，原资料保留。");
-                Check(op);pending["next_chunk"]=index+1;map[remoteKey]=pending;Save(op);op.Completed=index+1;Report(op,"chunk","running");
+                Check(op);pending["next_chunk"]=index+1;map[pendingKey]=pending;Save(op);op.Completed=index+1;Report(op,"chunk","running");
             }
             Dictionary<string,object> commit;
             // asset_incomplete resets next_chunk to 0 so the next retry resends every chunk.
             // asset_not_found discards the upload.
-            try{commit=await Send(op,new Dictionary<string,object>{{"action","commit"},{"entry",entry},{"asset",id},{"sha256",local["sha256"]}});}catch(InvalidOperationException exception){if(exception.Message=="asset_not_found"){Check(op);map.Remove(remoteKey);Save(op);}else if(exception.Message=="asset_incomplete"){Check(op);pending["next_chunk"]=0;map[remoteKey]=pending;Save(op);}throw;}
+            try{commit=await Send(op,new Dictionary<string,object>{{"action","commit"},{"entry",entry},{"asset",id},{"sha256",local["sha256"]}});}catch(InvalidOperationException exception){if(exception.Message=="asset_not_found"){Check(op);map.Remove(pendingKey);Save(op);}else if(exception.Message=="asset_incomplete"){Check(op);pending["next_chunk"]=0;map[pendingKey]=pending;Save(op);}throw;}
             existing=(Dictionary<string,object>)commit["asset"];
         }
         // Both the listed asset and the committed asset must match the local metadata before
@@ -196,7 +196,7 @@ internal sealed class AccountAssets {
         if(!Same(existing,local))throw new InvalidOperationException("云端附件校验不一致，原内容保留。");
         Check(op);var entryRecord=Copy(existing);entryRecord["entry"]=entry;
         // Replaces the pending state with the two-way mapping in a single Save.
-        map.Remove(remoteKey);map[hash]=entryRecord;map["remote:"+S(entryRecord,"id")]=Copy(local);Save(op);
+        map.Remove(pendingKey);map[localKey]=entryRecord;map["remote:"+S(entryRecord,"id")]=Copy(local);Save(op);
         op.Completed=op.Chunks;Report(op,"committed","running");
         return Copy(entryRecord);
     }

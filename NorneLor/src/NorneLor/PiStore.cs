@@ -274,8 +274,8 @@ namespace NorneLor
             {
                 var r=raw as Dictionary<string,object>;if(r==null)continue;
                 var mid=Text(r,"id",220);var body=Text(r,"text",6000);var role=Text(r,"role",10);
-                var raw2=Regex.IsMatch(mid,"^raw:[a-f0-9]{16,64}$");
-                if(raw2)
+                var isRawId=Regex.IsMatch(mid,"^raw:[a-f0-9]{16,64}$");
+                if(isRawId)
                 {
                     if(role!="in"&&role!="out")continue;
                     // A raw id already held by another chat stops the whole update, not just this

@@ -109,12 +109,12 @@ namespace NorneLor
             // import.
             foreach (string file in Directory.GetFiles(target)) { Plain(file); if (!SessionFiles.Contains(Path.GetFileName(file)) && !DataFiles.Contains(Path.GetFileName(file))) throw new InvalidOperationException("目标账号已有未知资料，导入已停止。"); }
             Dictionary<string, object> pi = (Dictionary<string, object>)new PiStore(target).Snapshot();
-            Dictionary<string, object> knowledge = new KnowledgeStore(target).Snapshot(); object auto;
+            Dictionary<string, object> knowledge = new KnowledgeStore(target).Snapshot(); object countries;
             Dictionary<string, object> chats = pi["chats"] as Dictionary<string, object>;
             // Business data means any chat, any category row, any assignment, or a
             // countryKnowledge value that does not serialize to "{}". For example, a target with
             // one chat gives Count 1 and throws.
-            if (chats.Count != 0 || KnowledgeStore.Rows(knowledge["categories"]).Any() || ((Dictionary<string, object>)knowledge["assignments"]).Count != 0 || (pi.TryGetValue("countryKnowledge", out auto) && Json.Serialize(auto) != "{}")) throw new InvalidOperationException("目标账号已有业务资料，不能用导入覆盖。");
+            if (chats.Count != 0 || KnowledgeStore.Rows(knowledge["categories"]).Any() || ((Dictionary<string, object>)knowledge["assignments"]).Count != 0 || (pi.TryGetValue("countryKnowledge", out countries) && Json.Serialize(countries) != "{}")) throw new InvalidOperationException("目标账号已有业务资料，不能用导入覆盖。");
         }
 
         /// <summary>
@@ -136,8 +136,8 @@ namespace NorneLor
                 // The per-user names embed the user id, so another account's sync files are
                 // rejected. For user "abc", both abc-sync.dpapi and abc-sync.dpapi.sync-previous
                 // are accepted.
-                string[] names_ = folder[0] == "account-sync" ? new[] { "binding.dpapi", user + "-sync.dpapi", user + "-assets.dpapi", "apply-journal.dpapi" } : new[] { "binding.dpapi", "receipt.dpapi", "pi-inbox.dpapi.before-import", "category-knowledge.dpapi.before-import" };
-                foreach (string file in Directory.GetFiles(path)) { Plain(file); string name = Path.GetFileName(file); if (names_.Contains(name) || names_.Any(n => name == n + ".sync-previous")) names.Add(folder[0] + "/" + name); else throw new InvalidOperationException("账号同步目录含未完成或不属于当前账号的资料，已停止导入。"); }
+                string[] allowed = folder[0] == "account-sync" ? new[] { "binding.dpapi", user + "-sync.dpapi", user + "-assets.dpapi", "apply-journal.dpapi" } : new[] { "binding.dpapi", "receipt.dpapi", "pi-inbox.dpapi.before-import", "category-knowledge.dpapi.before-import" };
+                foreach (string file in Directory.GetFiles(path)) { Plain(file); string name = Path.GetFileName(file); if (allowed.Contains(name) || allowed.Any(n => name == n + ".sync-previous")) names.Add(folder[0] + "/" + name); else throw new InvalidOperationException("账号同步目录含未完成或不属于当前账号的资料，已停止导入。"); }
             }
             string attachments = Path.Combine(source, "knowledge-files");
             if (Directory.Exists(attachments))
@@ -166,16 +166,16 @@ namespace NorneLor
         /// </summary>
         private static void Binding(string folder, string user)
         {
-            bool migration = false;
+            bool bound = false;
             foreach (string scope in new[] { "account-migration", "account-sync" })
             {
                 string path = Path.Combine(folder, scope, "binding.dpapi");
                 if (!File.Exists(path)) continue;
-                migration = true;
+                bound = true;
                 Dictionary<string, object> data = Read(path, scope == "account-migration" ? "NorneLor.AccountMigration.v1" : "NorneLor.AccountSync.v1");
                 if (S(data, "user_id") != user) throw new InvalidOperationException("原资料绑定的手机号账号与当前登录账号不一致。");
             }
-            if (!migration) throw new InvalidOperationException("原资料没有已核验的账号绑定，不能导入。");
+            if (!bound) throw new InvalidOperationException("原资料没有已核验的账号绑定，不能导入。");
             string sync = Path.Combine(folder, "account-sync", user + "-sync.dpapi");
             if (File.Exists(sync))
             {

@@ -128,8 +128,8 @@ namespace NorneLor
             if (!Regex.IsMatch(key, "^[0-9a-f]{64}$") || Str(result, "state") != "done") return;
             var original = Str(result, "original"); var chinese = Str(result, "chinese");
             if (string.IsNullOrWhiteSpace(original) || original.Length > 6000 || string.IsNullOrWhiteSpace(chinese) || chinese.Length > 10000) return;
-            var language = Str(result, "language"); double seconds = 0; object rawSeconds;
-            if (result.TryGetValue("seconds", out rawSeconds)) try { seconds = Convert.ToDouble(rawSeconds); } catch { }
+            var language = Str(result, "language"); double seconds = 0; object raw;
+            if (result.TryGetValue("seconds", out raw)) try { seconds = Convert.ToDouble(raw); } catch { }
             // An unparsable, negative, infinite or NaN duration, or one over 120 seconds, is
             // stored as 0.
             if (double.IsNaN(seconds) || double.IsInfinity(seconds) || seconds < 0 || seconds > 120) seconds = 0;
@@ -139,7 +139,7 @@ namespace NorneLor
             var reason = Str(result, "review_reason"); clean["review_reason"] = reason.Length <= 240 ? reason : "识别结果需要核对。";
             // Only a boxed int is accepted, clamped to 0–16. For example, 20 is stored as 16 and
             // -3 as 0.
-            int count = 0; if (result.TryGetValue("context_count", out rawSeconds) && rawSeconds is int) count = (int)rawSeconds; clean["context_count"] = Math.Max(0, Math.Min(16, count));
+            int count = 0; if (result.TryGetValue("context_count", out raw) && raw is int) count = (int)raw; clean["context_count"] = Math.Max(0, Math.Min(16, count));
             if (((string)clean["name"]).Length > 180) clean["name"] = ((string)clean["name"]).Substring(0, 180);
             // Drops any older row with the same key, puts the new row first, and keeps the first
             // 40 rows.
