@@ -33,8 +33,7 @@ namespace NorneLor
       // 84 = the 64-pixel width plus a 20-pixel gap from the right edge.
       Location = new Point(area.Right - 84, area.Top + 150);
       Cursor = Cursors.Hand;
-      var path = DesktopBrand.Rounded(new RectangleF(0, 0, 64, 64), 17);
-      using (path) Region = new Region(path);
+      using (var path = DesktopBrand.Rounded(new RectangleF(0, 0, 64, 64), 17)) Region = new Region(path);
       Paint += delegate(object s, PaintEventArgs e) { DesktopBrand.Mark(e.Graphics, new RectangleF(0, 0, 64, 64)); };
       MouseDown += delegate(object s, MouseEventArgs e) {
         if (e.Button != MouseButtons.Left) return;

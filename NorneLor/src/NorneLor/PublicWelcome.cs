@@ -380,7 +380,7 @@ namespace NorneLor
             retry.Visible = changeAccount.Visible = locked;
             retry.Enabled = changeAccount.Enabled = !busy;
             // The Enter key triggers retry while locked and login otherwise.
-            AcceptButton = locked ? (IButtonControl)retry : (IButtonControl)login;
+            AcceptButton = locked ? retry : login;
         }
     }
 }

@@ -288,21 +288,20 @@ namespace NorneLor
                 var source = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token); jobs.Add(job, source); source.CancelAfter(85000);
                 try {
                     var result = await request("/voice/translate", new { audio, language = "auto", context, retranslate }, source.Token);
-                    var current = result;
                     // A reply to a cancelled, suspended or replaced request is dropped without a
                     // message.
                     if (!Live(g, s) || source.IsCancellationRequested || !jobs.ContainsKey(job)) return;
-                    if (S(current, "revision") != VoiceHistory.Revision) throw new InvalidOperationException("公司语音服务尚未更新，请管理员更新后重新听译；原音保留。");
-                    if (S(current, "state") == "done" && S(current, "original").Length > 0 && S(current, "chinese").Length > 0) {
+                    if (S(result, "revision") != VoiceHistory.Revision) throw new InvalidOperationException("公司语音服务尚未更新，请管理员更新后重新听译；原音保留。");
+                    if (S(result, "state") == "done" && S(result, "original").Length > 0 && S(result, "chinese").Length > 0) {
                         // Removes one entry once 40 are held, so the map stays bounded.
                         if (memory.Count >= 40) memory.Remove(memory.Keys.First());
-                        memory[key] = new Dictionary<string, object>(current);
+                        memory[key] = new Dictionary<string, object>(result);
                         if (history != null) {
-                            try { history.Save(key, "聊天内语音", "auto", current); current["savedLocally"] = true; }
-                            catch { current["saveWarning"] = "中文已显示，本机缓存保存未完成。"; }
+                            try { history.Save(key, "聊天内语音", "auto", result); result["savedLocally"] = true; }
+                            catch { result["saveWarning"] = "中文已显示，本机缓存保存未完成。"; }
                         }
                     }
-                    Emit(new { type = "inline-voice-result", scope = s, binding, id, result = current });
+                    Emit(new { type = "inline-voice-result", scope = s, binding, id, result });
                 } catch (OperationCanceledException) {
                     // Only a timeout reaches the page here. A single-job cancel has already
                     // removed the job, and a suspend changes the generation.

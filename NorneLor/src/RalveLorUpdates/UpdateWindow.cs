@@ -72,7 +72,6 @@ namespace RalveLorUpdates
 			if (release == null) return;
 			await Run(async ct => {
 				state.Text = "正在下载更新…"; progress.Style = ProgressBarStyle.Continuous; progress.Value = 0;
-				Action<long, long> notify = null;
 				bool receiving = true;
 				// Progress posts reports to the UI thread; receiving drops any report still queued
 				// after the download call returned. For 5 MB of 20 MB the bar shows 25.
@@ -81,7 +80,7 @@ namespace RalveLorUpdates
 					progress.Value = (int)Math.Min(100, p.Item1 * 100 / p.Item2);
 					state.Text = "正在下载 " + (p.Item1 / 1048576.0).ToString("0.0") + " / " + (p.Item2 / 1048576.0).ToString("0.0") + " MB";
 				});
-				notify = (a, b) => ui.Report(Tuple.Create(a, b));
+				Action<long, long> notify = (a, b) => ui.Report(Tuple.Create(a, b));
 				string path; try {path = await client.Download(release, notify, ct);} finally {receiving = false;}
 				ct.ThrowIfCancellationRequested();
 				if (IsDisposed) return;
