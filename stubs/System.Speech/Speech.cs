@@ -76,9 +76,3 @@ namespace System.Speech.Synthesis
         public void Dispose() { lock (gate) { speaking = null; if (timer != null) timer.Dispose(); timer = null; } }
     }
 }
-
-namespace System.Speech.Recognition
-{
-    /// <summary>Present only so that <c>using System.Speech.Recognition;</c> resolves; no recognition member is called.</summary>
-    public sealed class SpeechRecognitionEngine { }
-}
